@@ -61,6 +61,7 @@ namespace DUC40
         private ToolTip _toolTip;
         private System.Windows.Forms.Timer tmRefreshUpdate;
         private ToolStripMenuItem flushLocalDNSToolStripMenuItem;
+        private ToolStripMenuItem manageHostsToolStripMenuItem;
         private ToolStripStatusLabel toolStripStatusLabel1;
         private ToolStripSplitButton tsbNotices;
 
@@ -104,6 +105,7 @@ namespace DUC40
             copyClientIDToolStripMenuItem = new ToolStripMenuItem();
             toolsToolStripMenuItem = new ToolStripMenuItem();
             flushLocalDNSToolStripMenuItem = new ToolStripMenuItem();
+            manageHostsToolStripMenuItem = new ToolStripMenuItem();
             toolStripSeparator4 = new ToolStripSeparator();
             logsToolStripMenuItem = new ToolStripMenuItem();
             graphicalClientLogToolStripMenuItem = new ToolStripMenuItem();
@@ -247,10 +249,17 @@ namespace DUC40
             // 
             // toolsToolStripMenuItem
             // 
-            toolsToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { flushLocalDNSToolStripMenuItem, toolStripSeparator4, logsToolStripMenuItem });
+            toolsToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { manageHostsToolStripMenuItem, flushLocalDNSToolStripMenuItem, toolStripSeparator4, logsToolStripMenuItem });
             toolsToolStripMenuItem.Name = "toolsToolStripMenuItem";
             toolsToolStripMenuItem.Size = new Size(48, 20);
             toolsToolStripMenuItem.Text = "&Tools";
+            // 
+            // manageHostsToolStripMenuItem
+            // 
+            manageHostsToolStripMenuItem.Name = "manageHostsToolStripMenuItem";
+            manageHostsToolStripMenuItem.Size = new Size(159, 22);
+            manageHostsToolStripMenuItem.Text = "Manage Hosts";
+            manageHostsToolStripMenuItem.Click += ManageHostsToolStripMenuItem_Click;
             // 
             // flushLocalDNSToolStripMenuItem
             // 
@@ -796,13 +805,13 @@ namespace DUC40
             try
             {
                 lbEditStatus.Text = string.Format("Client ID: {0}" + Environment.NewLine + "Account: {1}", _ducClientInfo.ClientId, DucSettings.UserName);
-                visualStateControl1.State = _ducClientInfo.IsRegistered ? VisualStateEnum.Idle : VisualStateEnum.Error;
+                visualStateControl1.State = _ducClientInfo.IsRegistered ? VisualStateEnum.Good : VisualStateEnum.Error;
                 hostCount = _ducClientInfo.UpdatingHostsCount;
                 groupCount = _ducClientInfo.UpdatingGroupsCount;
                 lbHostsStatus.Text = string.Format("Updating: {0} Groups && {1} hosts", groupCount, hostCount);
-                // The host indicator is Idle only when at least one host or group is selected for
+                // The host indicator is Good only when at least one host or group is selected for
                 // updating.
-                visualStateControl2.State = (hostCount > 0 || groupCount > 0) ? VisualStateEnum.Idle : VisualStateEnum.Error;
+                visualStateControl2.State = (hostCount > 0 || groupCount > 0) ? VisualStateEnum.Good : VisualStateEnum.Error;
                 // IPAddress.None is treated like null, so the tray text and label fall back to the
                 // plain product name and "Unknown".
                 if (_ducClientInfo.IpAddress != null && _ducClientInfo.IpAddress != IPAddress.None)
@@ -1282,7 +1291,7 @@ namespace DUC40
 
         private void GraphicalClientLogToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            ProcessStart.RunMe("notepad.exe", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Vitalwerks\DUC\DUC.log");
+            ProcessStart.RunMe("notepad.exe", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Obvevex\DUC\DUC.log");
         }
 
         private void BackgroundServiceLogToolStripMenuItem_Click(object sender, EventArgs e)
@@ -1873,7 +1882,7 @@ namespace DUC40
                 btRefreshNow.Enabled = !_fatalError;
                 // The third indicator shows Error when no result reported a good or unchanged
                 // state. This includes an empty result list.
-                visualStateControl3.State = activityFound ? VisualStateEnum.Idle : VisualStateEnum.Error;
+                visualStateControl3.State = activityFound ? VisualStateEnum.Good : VisualStateEnum.Error;
                 // UpdateControls is skipped after bad access so it cannot overwrite the "Disabled"
                 // text that HandleFatalError just wrote.
                 if (!badAccess)

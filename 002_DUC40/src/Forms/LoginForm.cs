@@ -465,7 +465,7 @@ namespace DUC40.Forms
 
             try
             {
-                if (result == RegisterResult.SUCCESS)
+                if (result == RegisterResult.Success)
                 {
                     DucSettings.UserName = tbEmail.Text;
                     DucSettings.CID = _clientInfo.ClientId;
@@ -490,16 +490,16 @@ namespace DUC40.Forms
 
                     switch (result)
                     {
-                        case RegisterResult.ACCOUNT_DISABLED:
+                        case RegisterResult.Banned:
                             this.lbError2.Text = "This account has been disabled.";        
                             break;
 
-                        case RegisterResult.TIMEOUT:
+                        case RegisterResult.TimedOut:
                             this.lbError2.Text = "Request timed out.";     
                             break;
 
-                        case RegisterResult.FAILED:
-                        // Any result not listed here, including FAILED, is reported as bad
+                        case RegisterResult.InvalidUserNameOrPassword:
+                        // Any result not listed here, including InvalidUserNameOrPassword, is reported as bad
                         // credentials.
                         default:
                             this.lbError2.Text = "Invalid Username/Password.";

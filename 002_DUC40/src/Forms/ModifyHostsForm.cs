@@ -195,6 +195,7 @@ namespace DUC40.Forms
         private void BgwAddHost_DoWork(object sender, DoWorkEventArgs e)
         {
             Dictionary<string, string> addHostArgs = e.Argument as Dictionary<string, string>;
+            e.Result = this._ducClientInfo.AddHost(addHostArgs["host"], addHostArgs["domain"]);
         }
 
         /// <summary>
@@ -233,7 +234,8 @@ namespace DUC40.Forms
         /// </summary>
         private void BgwRemoveHost_DoWork(object sender, DoWorkEventArgs e)
         {
-            Dictionary<string, string> removeHostArgs = e.Argument as Dictionary<string, string>;            
+            Dictionary<string, string> removeHostArgs = e.Argument as Dictionary<string, string>;
+            e.Result = this._ducClientInfo.DeleteHost(removeHostArgs["host"], removeHostArgs["domain"]);
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ using System.IO;
 using System.Net.NetworkInformation;
 using ducapi;
 using ducapi.Win32;
+using Settings = ducapi.Settings;
 using DUC40.Properties;
 using DUC40.Forms;
 
