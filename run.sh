@@ -15,4 +15,23 @@ test)
     export HOME=$(mktemp -d) DUC_HELPER_LOG=$(mktemp)
     exec stubs/with-hosts.sh xvfb-run -a -s "-screen 0 1024x768x24" mono "$runner" tests/bin/Debug/net48/DUC40.Tests.dll -noshadow "$@"
     ;;
+start)
+    shift
+    # The program's settings (Mono's registry) and log live in $DUC_HOME, a new folder unless given.
+    state=${DUC_HOME:-$(mktemp -d)}
+    export HOME=$state MONO_REGISTRY_PATH=$state/registry PATH="$top/stubs/bin:$PATH"
+    # As on Windows: the Run key exists, and the default browser is set for http links.
+    mkdir -p "$HOME/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run" "$MONO_REGISTRY_PATH/ClassesRoot/http/shell/open/command"
+    printf '<values>\n<value name=""\ntype="string">&quot;%s&quot; &quot;%%1&quot;</value>\n</values>\n' "$top/stubs/bin/browser" > "$MONO_REGISTRY_PATH/ClassesRoot/http/shell/open/command/values.xml"
+    mono stubs/DucServer/bin/Debug/net48/DucServer.exe > "$state/server.log" 2>&1 &
+    trap "kill $!" EXIT
+    until grep -q ready "$state/server.log"; do sleep 0.2; done
+    display=()
+    [ -n "$DISPLAY" ] || display=(xvfb-run -a -s "-screen 0 1024x768x24")
+    stubs/with-hosts.sh "${display[@]}" mono 002_DUC40/bin/Debug/net48/DUC40.exe "$@"
+    ;;
+*)
+    echo "usage: $0 test [xunit options] | start [/minimize]" >&2
+    exit 2
+    ;;
 esac

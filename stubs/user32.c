@@ -5,7 +5,8 @@
  *  - RegisterWindowMessageW: the same string gives the same number in every process.
  *  - BroadcastSystemMessage: answers success and delivers nothing.
  *  - SystemParametersInfoW(SPI_GETSCREENSAVERRUNNING): no screen saver runs.
- *  - GetLastInputInfo: the last input is now.
+ *  - GetLastInputInfo: the last input is now (a second ago, so that it never lies ahead of
+ *    Mono's own tick count, which runs a few milliseconds behind this clock).
  */
 #include <stdint.h>
 #include <time.h>
@@ -46,6 +47,6 @@ int32_t GetLastInputInfo(LASTINPUTINFO *info)
 {
     if (!info)
         return 0;
-    info->dwTime = tick_count();
+    info->dwTime = tick_count() - 1000;
     return 1;
 }

@@ -1291,7 +1291,7 @@ namespace DUC40
 
         private void GraphicalClientLogToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            ProcessStart.RunMe("notepad.exe", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Obvevex\DUC\DUC.log");
+            ProcessStart.RunMe("notepad.exe", System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Obvevex", "DUC", "DUC.log"));
         }
 
         private void BackgroundServiceLogToolStripMenuItem_Click(object sender, EventArgs e)
