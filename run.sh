@@ -13,7 +13,7 @@ test)
     shift
     runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
     export HOME=$(mktemp -d) DUC_HELPER_LOG=$(mktemp)
-    exec stubs/with-hosts.sh xvfb-run -a -s "-screen 0 1024x768x24" mono "$runner" tests/bin/Debug/net48/DUC40.Tests.dll -noshadow "$@"
+    exec stubs/with-hosts.sh xvfb-run -a -s "-screen 0 1024x768x24" mono "$runner" tests/bin/Debug/net48/DUC40.Tests.dll -noshadow -noappdomain "$@"
     ;;
 start)
     shift

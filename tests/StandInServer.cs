@@ -23,7 +23,7 @@ namespace DUC40.Tests
 
         public static string Dir
         {
-            get { return AppDomain.CurrentDomain.BaseDirectory; }
+            get { return Path.GetDirectoryName(typeof(StandInServer).Assembly.Location); }
         }
 
         public void Start()
