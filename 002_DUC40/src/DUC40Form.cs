@@ -1134,7 +1134,10 @@ namespace DUC40
                 UpdateControls();
                 if (_startHidden)
                 {
-                    HideAndEnterSystemTray();
+                    // Posted, since the window is shown after OnLoad returns; once, since Mono
+                    // runs OnLoad again when the handle is recreated.
+                    _startHidden = false;
+                    BeginInvoke(new MethodInvoker(HideAndEnterSystemTray));
                 }
                 // Set again after a possible hide so the tray icon stays present when starting
                 // hidden.
