@@ -234,7 +234,7 @@ namespace DUC40.Forms
         /// </summary>
         private void BgwRemoveHost_DoWork(object sender, DoWorkEventArgs e)
         {
-            Dictionary<string, string> removeHostArgs = e.Argument as Dictionary<string, string>;
+            Dictionary<string, string> removeHostArgs = e.Argument as Dictionary<string, string>;            
             e.Result = this._ducClientInfo.DeleteHost(removeHostArgs["host"], removeHostArgs["domain"]);
         }
 
