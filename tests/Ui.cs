@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
@@ -81,7 +82,7 @@ namespace DUC40.Tests
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
             {
-                foreach (Form open in new List<Form>(Application.OpenForms.Cast()))
+                foreach (var open in Application.OpenForms.Cast<Form>().ToList())
                 {
                     if (open.GetType().Name.Contains("MessageBox") && open.Visible)
                     {
@@ -99,14 +100,6 @@ namespace DUC40.Tests
             };
             timer.Start();
             return timer;
-        }
-
-        private static IEnumerable<Form> Cast(this FormCollection forms)
-        {
-            foreach (Form form in forms)
-            {
-                yield return form;
-            }
         }
     }
 }
