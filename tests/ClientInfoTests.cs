@@ -84,7 +84,7 @@ namespace DUC40.Tests
             var client = SignIn("demo", "demo-pass");
 
             Assert.Contains("office.example-free.net", client.Hosts.Select(h => h.FullName));
-            Assert.Equal(new[] { "home.example-free.net", "nas.example-free.net" }, client.Groups.Single().Hosts.Select(h => h.FullName));
+            Assert.Equal(new[] { "home.example-free.net", "nas.example-free.net" }, client.Hosts.Where(h => h.Group == client.Groups.Single()).Select(h => h.FullName));
             Assert.Equal(new[] { DucDomainType.Free, DucDomainType.Plus }, client.Domains.Select(d => d.DomainType).ToArray());
             Assert.Equal(0, client.UpdatingHostsCount + client.UpdatingGroupsCount);
         }

@@ -1,7 +1,5 @@
 namespace ducapi
 {
-    using System.Collections.Generic;
-
     /// <summary>
     /// A host of the account. It is sent in an update only while Update is set.
     /// </summary>
@@ -42,18 +40,14 @@ namespace ducapi
         public DucGroup(string name)
         {
             Name = name;
-            Hosts = new List<DucHost>();
         }
 
         public string Name { get; private set; }
-
-        public List<DucHost> Hosts { get; private set; }
 
         public bool Update { get; set; }
 
         public void AddHost(DucHost host)
         {
-            Hosts.Add(host);
             host.Group = this;
         }
     }
