@@ -6,7 +6,7 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 sources="$here/../001_ducapiNet/src/DucWebRequest.cs $here/../002_DUC40/src/DucToolLinks.cs"
-base=$(sed -n 's/.*BaseNoIpWebUrl = "\([^"]*\)".*/\1/p' $sources)
+base=$(sed -n 's/.*const string Base[A-Za-z]*Url = "\([^"]*\)".*/\1/p' $sources)
 names=$( {
     grep -ohE 'https?://[A-Za-z0-9.-]+[A-Za-z0-9]' $sources | sed -E 's|https?://||'
     grep -ohE '"[a-z0-9-]+(\.[a-z0-9-]+)+"' $sources | tr -d '"'

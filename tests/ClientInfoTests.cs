@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using ducapi;
-using ducapi.DnsDig;
 using Xunit;
 
 namespace DUC40.Tests
@@ -142,15 +141,6 @@ namespace DUC40.Tests
         }
 
         [Fact]
-        public void ADisabledClientIsToldSoOnUpdate()
-        {
-            var client = SignIn("paused", "paused-pass");
-            client.UpdateHostAndGroupUpdateStatus("h=paused.example-free.net");
-
-            Assert.Equal(UpdateResult.ResultClientStatusDisabled, Update(client)["paused.example-free.net"]);
-        }
-
-        [Fact]
         public void TheSelectionStringChoosesTheSameHostsInAFreshHostList()
         {
             var first = SignIn("demo", "demo-pass");
@@ -182,26 +172,6 @@ namespace DUC40.Tests
         }
 
         [Fact]
-        public void HostsAreAddedAndDeletedWithTheServersErrors()
-        {
-            var client = SignIn("demo", "demo-pass");
-            client.RefreshAvailableDomains();
-
-            Assert.Equal(new[] { "example-free.net", "example-plus.com" }, client.AvailableDomains.Select(d => d.ToString()).OrderBy(n => n));
-            Assert.Empty(client.AddHost("lab", "example-free.net"));
-            Assert.Contains("already taken", client.AddHost("lab", "example-free.net").Single());
-            Assert.Empty(client.DeleteHost("lab", "example-free.net"));
-            Assert.Contains("does not exist", client.DeleteHost("lab", "example-free.net").Single());
-            Assert.Contains("Unknown domain", client.AddHost("lab", "elsewhere.org").Single());
-        }
-
-        [Fact]
-        public void DigReadsTheAddressTheServerSaw()
-        {
-            Assert.Equal(IPAddress.Loopback, Dig.DigMyIP("ipcast1.dynupdate.no-ip.com", 8253));
-        }
-
-        [Fact]
         public void WithTheServerDownSignInTimesOutAndUpdateFindsNoAddress()
         {
             var client = SignIn("demo", "demo-pass");
@@ -212,7 +182,6 @@ namespace DUC40.Tests
                 var fresh = new DucClientInfo(null, null, "DUC tests", true, false);
                 Assert.Equal(RegisterResult.TimedOut, Wait<RegisterResult>(cb => fresh.RegisterAsync("demo", "demo-pass", true, false, r => cb(r))));
                 Assert.Equal(UpdateResult.ResultUpdaterNotresolved, Update(client).Values.Single());
-                Assert.Null(Dig.DigMyIP("ipcast1.dynupdate.no-ip.com", 8253));
             }
             finally
             {

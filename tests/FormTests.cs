@@ -26,6 +26,35 @@ namespace DUC40.Tests
         }
 
         [Fact]
+        public void SignInShowsAWrongPasswordThenSavesTheClientOnOk()
+        {
+            var client = new DucClientInfo(null, null, "DUC tests", true, false);
+            string error = null;
+
+            using (var form = new LoginForm(client, true))
+            {
+                Assert.Equal(DialogResult.OK, Ui.ShowDialog(form, () =>
+                {
+                    var message = Ui.Get<Label>(form, "lbError2");
+                    Ui.Get<TextBox>(form, "tbEmail").Text = "demo";
+                    Ui.Get<TextBox>(form, "tbPass").Text = "wrong";
+                    Ui.Get<Button>(form, "btOK").PerformClick();
+                    Ui.PumpUntil(() => message.Visible);
+                    error = message.Text;
+
+                    Ui.Get<TextBox>(form, "tbPass").Text = "demo-pass";
+                    Ui.Get<Button>(form, "btOK").PerformClick();
+                }));
+            }
+
+            Assert.Equal("Invalid Username/Password.", error);
+            Assert.Equal(new[] { client.ClientId, client.Key, "demo" }, new[] { DucSettings.CID, DucSettings.CKey, DucSettings.UserName });
+            Assert.NotNull(client.ClientId);
+            DucSettings.CID = null;
+            DucSettings.CKey = null;
+        }
+
+        [Fact]
         public void TheStatusLineReportsEachKindOfUpdateOutcome()
         {
             using (var form = new DUC40Form())
@@ -133,12 +162,12 @@ namespace DUC40.Tests
         public void PreferencesSaveIntervalAdapterAndDetectionAndSetTheRunKey()
         {
             const string runKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-            Registry.CurrentUser.CreateSubKey(runKey).Close();
             DucSettings.RemoteInterval = 5;
             DucSettings.DetectIpRemotely = true;
             DucSettings.Adapter = null;
             var client = new DucClientInfo(null, null, "DUC tests", true, false);
             string runValue = null;
+            string runName = null;
             int adapters = 0;
 
             using (var form = new PreferencesForm { ClientInfo = client, PremiumUser = true })
@@ -151,7 +180,8 @@ namespace DUC40.Tests
                     adapterBox.SelectedIndex = adapters - 1;
                     Ui.Get<RadioButton>(form, "rbDetectLocally").Checked = true;
                     Ui.Get<CheckBox>(form, "cbAppAutoStart").Checked = true;
-                    runValue = (string)Registry.CurrentUser.OpenSubKey(runKey).GetValue("NoIPDUCv4");
+                    runName = Ui.Get<string>(form, "DucAutoStartKey");
+                    runValue = (string)Registry.CurrentUser.OpenSubKey(runKey).GetValue(runName);
                     Ui.Get<CheckBox>(form, "cbAppAutoStart").Checked = false;
                     form.Close();
                 });
@@ -163,7 +193,7 @@ namespace DUC40.Tests
             Assert.False(string.IsNullOrEmpty(DucSettings.Adapter));
             Assert.Equal(DucSettings.Adapter, client.PreferredAdapterId);
             Assert.EndsWith("DUC40.exe\" /minimize", runValue);
-            Assert.Null(Registry.CurrentUser.OpenSubKey(runKey).GetValue("NoIPDUCv4"));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(runKey).GetValue(runName));
             DucSettings.DetectIpRemotely = true;
             DucSettings.Adapter = null;
         }

@@ -1299,7 +1299,7 @@ namespace DUC40
 
         private void BackgroundServiceLogToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            ProcessStart.RunMe("notepad.exe", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Vitalwerks\DUC\DUC.log");
+            ProcessStart.RunMe("notepad.exe", System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Vitalwerks", "DUC", "DUC.log"));
         }
 
         private void CopyIPAddressToolStripMenuItem_Click(object sender, EventArgs e)
