@@ -20,6 +20,13 @@ namespace DUC40.Tests
     [Collection("server")]
     public class FormTests
     {
+        private readonly StandInServer _server;
+
+        public FormTests(StandInServer server)
+        {
+            _server = server;
+        }
+
         private static void Update(DUC40Form form, params UpdateResult[] codes)
         {
             Ui.Call(form, "UpdateCallback", codes.Select((c, i) => new DucUpdateResult("h" + i + ".example-free.net", c)).ToList());
@@ -231,6 +238,54 @@ namespace DUC40.Tests
 
             Assert.Contains(messages, m => m.Contains("garden.example-free.net is already taken."));
             Assert.Contains("does not exist", client.DeleteHost("garden", "example-free.net").Single());
+        }
+
+        [Fact]
+        public void ManageHostsOpensWithoutHostsOrDomainsRemovesTheLastHostAndReportsAFailedRequest()
+        {
+            using (new ModifyHostsForm(ClientInfoTests.SignIn("paused", "paused-pass")))
+            {
+            }
+
+            var client = ClientInfoTests.SignIn("empty", "empty-pass");
+            var messages = new List<string>();
+
+            using (var form = new ModifyHostsForm(client))
+            {
+                Ui.ShowDialog(form, () =>
+                {
+                    var status = Ui.Get<Label>(form, "_lblStatus");
+                    var remove = Ui.Get<ComboBox>(form, "_cboRemoveHost");
+                    using (Ui.AnswerMessageBoxes(DialogResult.OK, messages))
+                    {
+                        Ui.Get<TextBox>(form, "_txtAddHost").Text = "first";
+                        Ui.Get<Button>(form, "_btAddHost").PerformClick();
+                        Ui.PumpUntil(() => status.Text == string.Empty);
+
+                        remove.SelectedIndex = 0;
+                        Ui.Get<Button>(form, "_btRemoveHost").PerformClick();
+                        Ui.PumpUntil(() => status.Text == string.Empty);
+                        Assert.Empty(remove.Items);
+
+                        _server.Stop();
+                        try
+                        {
+                            Ui.Get<Button>(form, "_btAddHost").PerformClick();
+                            Ui.PumpUntil(() => status.Text == string.Empty);
+                        }
+                        finally
+                        {
+                            _server.Start();
+                        }
+
+                        Assert.Empty(remove.Items);
+                    }
+
+                    form.Close();
+                });
+            }
+
+            Assert.Contains(messages, m => m.StartsWith("Error Adding Host"));
         }
 
         [Fact]

@@ -226,7 +226,8 @@ namespace ducapi
         }
 
         /// <summary>
-        /// Adds hostName in domainName to the account; the list holds the server's errors.
+        /// Adds hostName in domainName to the account; the list holds the server's errors, or
+        /// why the request failed.
         /// </summary>
         public List<string> AddHost(string hostName, string domainName)
         {

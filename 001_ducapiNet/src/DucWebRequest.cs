@@ -158,6 +158,7 @@ namespace ducapi.Net
             catch (Exception e)
             {
                 Logging.Add(e);
+                errors.Add(e.Message);
             }
 
             return errors;
@@ -200,6 +201,7 @@ namespace ducapi.Net
             catch (Exception e)
             {
                 Logging.Add(e);
+                errors.Add(e.Message);
             }
 
             return errors;
@@ -429,7 +431,7 @@ namespace ducapi.Net
         {
             if (string.IsNullOrEmpty(userNameOrEmail)) return false;
             if (string.IsNullOrEmpty(password)) return false;
-            if (string.IsNullOrEmpty(password)) return false;
+            if (string.IsNullOrEmpty(userAgent)) return false;
 
             return true;
         }
@@ -746,6 +748,7 @@ namespace ducapi.Net
                                         // Each result line returned by the API call should be on a new line, containing the host and result.
 
                                         int resultDelimiter = resultText.Split('\n')[resultLine].IndexOf(":");
+                                        if (resultDelimiter < 0) continue;
                                         string apiHostname = resultText.Split('\n')[resultLine].Substring(0, resultDelimiter);
 
                                         if (int.TryParse(resultText.Split('\n')[resultLine].Substring(resultDelimiter + 1), out resultInt))

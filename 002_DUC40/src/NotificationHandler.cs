@@ -113,6 +113,7 @@ namespace DUC40 {
                     }
 
                     // Free resources
+                    UnregisterWaitWithThreadPool();
                     NotificationAvailableEvent.Close();
                     NotificationComplete.Close();
                     NotificationThreadExitEvent.Close();
@@ -273,10 +274,11 @@ namespace DUC40 {
                 Logging.Add(e.Message);
             } finally {
                 Logging.Add("NotificationHandler.NotificationCycle: Stopping...");
-                RegisterWaitWithThreadPool();
-                // Signals Stop that the worker has left. It is set after re-registering so Stop
-                // never frees events while the cycle is still using them.
+                // Signals Stop that the worker has left. It is set before re-registering, since a
+                // message added during this cycle starts the next cycle at once, and that cycle's
+                // reset must not be overwritten.
                 NotificationThreadExitEvent.Set();
+                RegisterWaitWithThreadPool();
             }
         }
 
@@ -285,8 +287,8 @@ namespace DUC40 {
 
         private static void UnregisterWaitWithThreadPool() {
             try {
-                // The one-shot registration has already fired by the time this runs. Unregistering
-                // releases the handle before a new registration replaces it.
+                // Releases the registration, fired by this cycle or still pending at Stop, before a
+                // new registration replaces it or Stop closes the event it waits on.
                 if(NotificationWaitHandle != null) (NotificationWaitHandle as RegisteredWaitHandle).Unregister(null);
             } catch(Exception e) {
                 Logging.Add(e);

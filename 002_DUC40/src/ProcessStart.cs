@@ -52,12 +52,16 @@ namespace DUC40
 				if ((rkApp = Registry.ClassesRoot.OpenSubKey(@"http\shell\open\command", false)) != null)
 				{
 					browser = ((string)rkApp.GetValue(null)).Split('"')[1];
-					rkApp.Close();
 				}
 			}
 			catch (Exception ex)
 			{
 				Logging.Add(ex);
+			}
+			finally
+			{
+				if (rkApp != null)
+					rkApp.Close();
 			}
 
 			return browser;

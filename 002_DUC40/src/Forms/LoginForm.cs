@@ -439,6 +439,8 @@ namespace DUC40.Forms
             catch (Exception ex)
             {
                 Logging.Add(ex);
+                _loggingIn = false;
+                UpdateControls();
             }
         }
 

@@ -15,6 +15,8 @@ namespace DUC40.Forms
     {
         private DucClientInfo _ducClientInfo;
         private GenericProgressBarForm _progressBarForm;
+        private string _addingHost;
+        private object _removingHost;
 
         #region Windows Form Designer generated code
 
@@ -168,9 +170,9 @@ namespace DUC40.Forms
             
             this._ducClientInfo.RefreshAvailableDomains();
             _cboAddHost.Items.AddRange(this._ducClientInfo.AvailableDomains.ToArray());
-            _cboAddHost.SelectedIndex = 0;
+            if (_cboAddHost.Items.Count > 0) _cboAddHost.SelectedIndex = 0;
             _cboRemoveHost.Items.AddRange(this._ducClientInfo.Hosts.ToArray());
-            _cboRemoveHost.SelectedIndex = 0;
+            if (_cboRemoveHost.Items.Count > 0) _cboRemoveHost.SelectedIndex = 0;
 
             _lblStatus.Text = string.Empty;
 
@@ -200,7 +202,7 @@ namespace DUC40.Forms
 
         /// <summary>
         /// An empty result list means success, and each entry in a non-empty list is one error line
-        /// shown to the user. The new entry is built from the current text box and domain, for
+        /// shown to the user. The new entry is the host and domain that were submitted, for
         /// example "home" and "example.com" give "home.example.com".
         /// </summary>
         private void BgwAddHost_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -209,8 +211,7 @@ namespace DUC40.Forms
 
             if (result.Count == 0)
             {
-                _cboRemoveHost.Items.Add(
-                    this._txtAddHost.Text + "." + this._cboAddHost.Text);                        
+                _cboRemoveHost.Items.Add(_addingHost);
             }
             else
             {
@@ -239,8 +240,8 @@ namespace DUC40.Forms
         }
 
         /// <summary>
-        /// On success the currently selected entry is removed and the selection moves back to the
-        /// first item. In both cases the spinner and status text are cleared.
+        /// On success the confirmed entry is removed and the selection moves back to the first
+        /// item, if any is left. In both cases the spinner and status text are cleared.
         /// </summary>
         private void BgwRemoveHost_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -248,8 +249,8 @@ namespace DUC40.Forms
 
             if(result.Count == 0)            
             {
-                this._cboRemoveHost.Items.RemoveAt(_cboRemoveHost.SelectedIndex);
-                _cboRemoveHost.SelectedIndex = 0;                        
+                this._cboRemoveHost.Items.Remove(_removingHost);
+                if (_cboRemoveHost.Items.Count > 0) _cboRemoveHost.SelectedIndex = 0;
             }
             else
             {
@@ -280,6 +281,7 @@ namespace DUC40.Forms
                     Dictionary<string, string> args = new Dictionary<string, string>();
                     args.Add("host", _txtAddHost.Text);
                     args.Add("domain", _cboAddHost.Text);
+                    _addingHost = _txtAddHost.Text + "." + _cboAddHost.Text;
 
                     EnableCircleAnimation();
                     this._lblStatus.Text = "Adding new host...";
@@ -315,6 +317,7 @@ namespace DUC40.Forms
                     Dictionary<string, string> args = new Dictionary<string, string>();
                     args.Add("host", host);
                     args.Add("domain", domain);
+                    _removingHost = _cboRemoveHost.SelectedItem;
 
                     EnableCircleAnimation();
                     this._lblStatus.Text = "Removing host...";
