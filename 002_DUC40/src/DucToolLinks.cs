@@ -12,8 +12,8 @@ namespace DUC40
 	{
 		#region Constants
 		public const string KeywordTool = "tool";
-		public const string KeyworkHelp = "help";
-		public const string KeyworkMisc = "misc";
+		public const string KeywordHelp = "help";
+		public const string KeywordMisc = "misc";
 		#endregion
 
 		#region Fields
@@ -28,15 +28,15 @@ namespace DUC40
             fToolLinksList.Add(new DucLink(KeywordTool, "checkrelay", "Check An Open Relay", "http://www.relaycheck.example/"));
             fToolLinksList.Add(new DucLink(KeywordTool, "domainsearch", "Domain Registration Search", "http://www.dnsvendor.example/domains"));
             fToolLinksList.Add(new DucLink(KeywordTool, "porttool", "Open Port Check Tool", "http://www.portcheck.example/"));
-            fToolLinksList.Add(new DucLink(KeyworkHelp, "support", "Support", "http://www.dnsvendor.example/support/"));
-            fToolLinksList.Add(new DucLink(KeyworkHelp, "gettingstarted", "Getting Started", "http://www.dnsvendor.example/support/knowledgebase/getting-started/"));
-            fToolLinksList.Add(new DucLink(KeyworkHelp, "termsofservice", "Terms of Service", "http://www.dnsvendor.example/legal/tos.php", false));
-            fToolLinksList.Add(new DucLink(KeyworkMisc, "manageaccnt", "Manage your account", "http://www.dnsvendor.example/"));
-            fToolLinksList.Add(new DucLink(KeyworkMisc, "home", "Home Websute", "http://www.dnsvendor.example/"));
-            fToolLinksList.Add(new DucLink(KeyworkMisc, "managehosts", "", "https://www.dnsvendor.example/members/dns/"));
-            fToolLinksList.Add(new DucLink(KeyworkMisc, "managehosts_plus", "", "http://www.dnsvendor.example/managed_dns/"));
-            fToolLinksList.Add(new DucLink(KeyworkMisc, "newuser", "", "http://www.dnsvendor.example/sign-up"));
-            fToolLinksList.Add(new DucLink(KeyworkMisc, "forgotuser", "", "http://www.dnsvendor.example/forgot-password"));
+            fToolLinksList.Add(new DucLink(KeywordHelp, "support", "Support", "http://www.dnsvendor.example/support/"));
+            fToolLinksList.Add(new DucLink(KeywordHelp, "gettingstarted", "Getting Started", "http://www.dnsvendor.example/support/knowledgebase/getting-started/"));
+            fToolLinksList.Add(new DucLink(KeywordHelp, "termsofservice", "Terms of Service", "http://www.dnsvendor.example/legal/tos.php", false));
+            fToolLinksList.Add(new DucLink(KeywordMisc, "manageaccnt", "Manage your account", "http://www.dnsvendor.example/"));
+            fToolLinksList.Add(new DucLink(KeywordMisc, "home", "Home Websute", "http://www.dnsvendor.example/"));
+            fToolLinksList.Add(new DucLink(KeywordMisc, "managehosts", "", "https://www.dnsvendor.example/members/dns/"));
+            fToolLinksList.Add(new DucLink(KeywordMisc, "managehosts_plus", "", "http://www.dnsvendor.example/managed_dns/"));
+            fToolLinksList.Add(new DucLink(KeywordMisc, "newuser", "", "http://www.dnsvendor.example/sign-up"));
+            fToolLinksList.Add(new DucLink(KeywordMisc, "forgotuser", "", "http://www.dnsvendor.example/forgot-password"));
 		}
 		#endregion
 
