@@ -659,12 +659,12 @@ namespace DUC40
                 foreach (DucLink ducLink in DucToolLinks.Links)
                 {
                     // Links with any other category are ignored.
-                    if (ducLink.Category == "tool")
+                    if (ducLink.Category == DucToolLinks.KeywordTool)
                     {
                         //First look to see if the menu item already exists
                         UpdateOrCreateMenuItem(ducLink, toolsToolStripMenuItem);
                     }
-                    else if (ducLink.Category == "help")
+                    else if (ducLink.Category == DucToolLinks.KeywordHelp)
                     {
                         //First look to see if the menu item already exists
                         UpdateOrCreateMenuItem(ducLink, helpToolStripMenuItem);
