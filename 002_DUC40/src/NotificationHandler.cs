@@ -289,7 +289,7 @@ namespace DUC40 {
             try {
                 // Releases the registration, fired by this cycle or still pending at Stop, before a
                 // new registration replaces it or Stop closes the event it waits on.
-                if(NotificationWaitHandle != null) (NotificationWaitHandle as RegisteredWaitHandle).Unregister(null);
+                if(NotificationWaitHandle != null) NotificationWaitHandle.Unregister(null);
             } catch(Exception e) {
                 Logging.Add(e);
             }
