@@ -580,7 +580,7 @@ namespace ducapi.Net
 
                                     var domain = new DucDomain(domainNode.Attributes["name"].Value, domainType);
 
-                                    foreach (XmlNode hostNode in xmldoc.SelectNodes(string.Format("//host")))
+                                    foreach (XmlNode hostNode in xmldoc.SelectNodes("//host"))
                                     {
                                         if (hostNode.ParentNode == domainNode)
                                         {

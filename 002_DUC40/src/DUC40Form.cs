@@ -1048,7 +1048,7 @@ namespace DUC40
                 tmRefreshUpdate.Stop();
                 tslStatus.Text = errorMsg;
                 tslStatus.ForeColor = Color.Red;
-                lbRefreshStatus.Text = string.Format("Next Check: Disabled.");
+                lbRefreshStatus.Text = "Next Check: Disabled.";
                 btSelectHosts.Enabled = false;
                 btRefreshNow.Enabled = false;
             }
